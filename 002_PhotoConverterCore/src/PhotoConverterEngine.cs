@@ -139,7 +139,7 @@ public sealed partial class PhotoConverterEngine
                     // 1x1 keeps full colour resolution. 2x2 halves it in both directions to give
                     // smaller files.
                     image.Settings.SetDefine(MagickFormat.Jpeg, "sampling-factor",
-                        options.Quality == QualityMode.High ? "1x1" : "2x2");
+                        options.Quality != QualityPreset.Smaller ? "1x1" : "2x2");
                     image.Settings.Interlace = Interlace.NoInterlace;
                     break;
                 case OutputFormat.Png:
@@ -278,6 +278,13 @@ public sealed partial class PhotoConverterEngine
             ".gif" => MagickFormat.Gif,
             _ => null,
         };
+
+    /// <summary>Decodes the bytes as the format the file's name gives; an unknown name lets ImageMagick detect it.</summary>
+    private static MagickImage Decode(byte[] bytes, MagickReadSettings readSettings, string path)
+    {
+        if (FormatFromExtension(path) is { } format) readSettings.Format = format;
+        return new MagickImage(bytes, readSettings);
+    }
 
     /// <summary>Reads a file without locking it out, so it can be converted while it is still being imported or synced.</summary>
     private static byte[] ReadAllBytesShared(string path)

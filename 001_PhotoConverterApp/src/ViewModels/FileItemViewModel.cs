@@ -66,6 +66,13 @@ public partial class FileItemViewModel : ObservableObject
         InputBytes = size;
     }
 
+    /// <summary>Readies the row for a new batch: back to Waiting, the old message cleared.</summary>
+    public void Prepare()
+    {
+        State = ItemState.Waiting;
+        Message = null;
+    }
+
     /// <summary>
     /// Every property derived from State must be listed here, or its bindings keep the old value
     /// after a state change.

@@ -35,6 +35,10 @@ public partial class MainViewModel : ObservableObject
     private int _scansRunning;
     private Task? _licenseInit;
     private const int MaxPreviews = 300;
+    /// <summary>The review invitation waits until the app has been used for a while: this many launches…</summary>
+    public const int ReviewAfterLaunches = 3;
+    /// <summary>…and this many photos converted across every session.</summary>
+    public const int ReviewAfterPhotos = 20;
 
     // ----- Observable state ------------------------------------------------
 
@@ -740,6 +744,13 @@ public partial class MainViewModel : ObservableObject
         IsFinished = true;
         BuildSummary(summary, options);
 
+        _settings.TotalConverted += summary.Converted;
+        // Shown once: dismissing or accepting it sets AskedForReview.
+        ShowReviewPrompt |= _license.CanRequestReview && !_settings.AskedForReview
+                            && _settings.LaunchCount >= ReviewAfterLaunches
+                            && _settings.TotalConverted >= ReviewAfterPhotos;
+        SaveSettings();
+
         if (!IsPro)
         {
             RefreshLicense();
@@ -753,7 +764,7 @@ public partial class MainViewModel : ObservableObject
             var r = p.Result;
             switch (r.Status)
             {
-                case ConversionStatus.Success:
+                case ConversionStatus.Converted:
                     item.OutputPath = r.OutputPath;
                     item.OutputBytes = r.OutputBytes;
                     item.State = ItemState.Done;
@@ -786,6 +797,9 @@ public partial class MainViewModel : ObservableObject
                     break;
             }
         }
+
+        // The row changed state, so the pending count and the Convert button follow it.
+        RefreshCounts();
 
         // Math.Max avoids dividing by zero. Example: 3 done of 8 gives 37.5.
         ProgressPercent = 100.0 * p.Done / Math.Max(1, total);

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using PhotoConverter.App.Services;
@@ -89,6 +90,42 @@ public partial class MainWindow : Window, IViewServices
         if (paths.Count > 0)
         {
             await vm.AddPathsAsync(paths, false);
+        }
+    }
+
+    private void Drop_OnDrop(object? sender, DragEventArgs e)
+    {
+        // Only the first dropped item with a local path is added. The rest of a multi-file drop is
+        // ignored, and nothing happens if no item has a path.
+        if (e.Data.GetFiles()?.Select(f => f.TryGetLocalPath()).FirstOrDefault(p => p is not null) is { } p)
+        {
+            // Not awaited, so the drop handler returns at once while the add carries on.
+            _ = Vm?.AddPathsAsync(new[] { p });
+        }
+    }
+
+    // Callback, not a one-shot pick — see IViewServices for why.
+    public Action<string>? FileOpened { get; set; }
+
+    public TopLevel? TopLevel => this;
+
+    protected override void OnKeyDown(KeyEventArgs keyEventArgs)
+    {
+        base.OnKeyDown(keyEventArgs);
+        // Base runs first so that a key a focused control has already handled is left alone.
+        if (keyEventArgs.Handled || Files.Items.Count == 0)
+        {
+            return;
+        }
+
+        if (keyEventArgs.Key == Key.Delete && keyEventArgs.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            // Copied first, since removing a row changes the selection being read.
+            foreach (var item in Files.SelectedItems!.OfType<FileItemViewModel>().ToList())
+            {
+                Vm?.RemoveItemCommand.Execute(item);
+            }
+            keyEventArgs.Handled = true;
         }
     }
 

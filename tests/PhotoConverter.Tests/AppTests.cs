@@ -1,0 +1,115 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using PhotoConverter.App;
+using PhotoConverter.App.ViewModels;
+using PhotoConverter.App.Views;
+using PhotoConverter.Core;
+using static PhotoConverter.Tests.TestSetup;
+
+namespace PhotoConverter.Tests;
+
+/// <summary>The window and its view model, joined as App joins them.</summary>
+public class AppTests
+{
+    private readonly string _dir = NewFolder();
+
+    public AppTests() => ResetFiles();
+
+    private static (MainWindow Window, MainViewModel Vm) Open(AppSettings? settings = null)
+    {
+        var window = new MainWindow();
+        var license = Platform.CreateLicenseService(() => window.WindowHandle);
+        var vm = new MainViewModel(license, window, settings ?? new AppSettings(), new UsageLimiter(null));
+        window.DataContext = vm;
+        window.Show();
+        return (window, vm);
+    }
+
+    [AvaloniaFact]
+    public async Task FolderIsListedWithItsPhotosAndConverted()
+    {
+        Photo(_dir, "a.png");
+        Photo(Directory.CreateDirectory(Path.Combine(_dir, "sub")).FullName, "b.tif");
+        File.WriteAllText(Path.Combine(_dir, "notes.txt"), "text");
+        var (_, vm) = Open();
+
+        await vm.AddPathsAsync([_dir]);
+        Assert.Equal(2, vm.Items.Count);
+        Assert.Equal("Added 2 photos. Skipped 1 other file.", vm.Notice);
+
+        await vm.ConvertCommand.ExecuteAsync(null);
+        await Until(() => vm.Items.All(i => i.IsDone));
+        Assert.True(File.Exists(Path.Combine(_dir, "a.jpg")) && File.Exists(Path.Combine(_dir, "sub", "b.jpg")));
+        Assert.Equal("Done! 2 photos converted", vm.SummaryTitle);
+        Assert.Equal(8, new UsageLimiter().RemainingToday);
+    }
+
+    [AvaloniaFact]
+    public async Task SpentAllowanceOpensUnlockSheetAndPartialConvertUsesWhatIsLeft()
+    {
+        var limiter = new UsageLimiter();
+        while (limiter.RemainingToday > 2) limiter.TryConsume();
+        var (_, vm) = Open();
+        await vm.AddPathsAsync(Enumerable.Range(1, 3).Select(i => Photo(_dir, $"{i}.png")));
+
+        await vm.ConvertCommand.ExecuteAsync(null);
+        Assert.True(vm.ShowUnlock && vm.CanConvertPartial);
+        Assert.Equal("Convert 2 free now", vm.PartialButtonText);
+
+        await vm.ConvertPartialCommand.ExecuteAsync(null);
+        await Until(() => vm.Items.Count(i => i.IsDone) == 2);
+        Assert.Equal(1, vm.PendingCount);
+        Assert.Equal("No free photos left today", vm.FreeLeftText);
+
+        await vm.ConvertCommand.ExecuteAsync(null);
+        Assert.True(vm.ShowUnlock);
+        Assert.False(vm.CanConvertPartial);
+    }
+
+    [AvaloniaFact]
+    public async Task RemoveClearAndCtrlDeleteTakeRowsOut()
+    {
+        var (window, vm) = Open();
+        await vm.AddPathsAsync(Enumerable.Range(1, 4).Select(i => Photo(_dir, $"{i}.png")));
+
+        vm.RemoveItemCommand.Execute(vm.Items[0]);
+        Assert.Equal(3, vm.Items.Count);
+
+        var list = window.FindControl<ListBox>("Files")!;
+        list.SelectedItems!.Add(vm.Items[0]);
+        list.SelectedItems.Add(vm.Items[2]);
+        window.KeyPress(Key.Delete, RawInputModifiers.Control, PhysicalKey.Delete, null);
+        Assert.Equal(["3.png"], vm.Items.Select(i => i.Name));
+
+        vm.ClearCommand.Execute(null);
+        Assert.True(vm.IsEmpty);
+    }
+
+    [AvaloniaFact]
+    public async Task ReviewInvitationShowsOnceAfterEnoughUse()
+    {
+        var settings = new AppSettings { LaunchCount = MainViewModel.ReviewAfterLaunches, TotalConverted = MainViewModel.ReviewAfterPhotos - 2 };
+        var (_, vm) = Open(settings);
+
+        await vm.AddPathsAsync([Photo(_dir, "1.png")]);
+        await vm.ConvertCommand.ExecuteAsync(null);
+        await Until(() => vm.Items.All(i => i.IsDone));
+        Assert.False(vm.ShowReviewPrompt);
+
+        await vm.AddPathsAsync([Photo(_dir, "2.png")]);
+        await vm.ConvertCommand.ExecuteAsync(null);
+        await Until(() => vm.Items.All(i => i.IsDone));
+        Assert.True(vm.ShowReviewPrompt);
+        Assert.Equal(MainViewModel.ReviewAfterPhotos, SettingsStore.Load().TotalConverted);
+
+        vm.DismissReviewCommand.Execute(null);
+        Assert.False(vm.ShowReviewPrompt);
+        Assert.True(SettingsStore.Load().AskedForReview);
+
+        await vm.AddPathsAsync([Photo(_dir, "3.png")]);
+        await vm.ConvertCommand.ExecuteAsync(null);
+        Assert.False(vm.ShowReviewPrompt);
+    }
+}
