@@ -1,7 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Threading;
 using PhotoConverter.App;
 using PhotoConverter.App.ViewModels;
 using PhotoConverter.App.Views;
@@ -44,6 +47,36 @@ public class AppTests
         Assert.True(File.Exists(Path.Combine(_dir, "a.jpg")) && File.Exists(Path.Combine(_dir, "sub", "b.jpg")));
         Assert.Equal("Done! 2 photos converted", vm.SummaryTitle);
         Assert.Equal(8, new UsageLimiter().RemainingToday);
+    }
+
+    [AvaloniaFact]
+    public async Task CommandLinePhotosAreListedAndConvertedToTheGivenFormat()
+    {
+        var (_, vm) = Open();
+
+        vm.HandleArguments([Photo(_dir, "a.tif"), "--to", "png"]);
+        await Until(() => vm.Items.Count == 1 && vm.Items[0].IsDone);
+        Assert.True(File.Exists(Path.Combine(_dir, "a.png")));
+        Assert.Equal(OutputFormat.Png, SettingsStore.Load().Options.Format);
+    }
+
+    [AvaloniaFact]
+    public async Task DroppedFilesAreListedOnceAndOtherFilesSkipped()
+    {
+        var (window, vm) = Open();
+        var paths = new[] { Photo(_dir, "a.png"), Photo(_dir, "b.webp"), Path.Combine(_dir, "notes.txt") };
+        File.WriteAllText(paths[2], "text");
+        var data = new DataObject();
+        data.Set(DataFormats.Files, await Task.WhenAll(paths.Select(p => window.StorageProvider.TryGetFileFromPathAsync(new Uri(p)))));
+        // Lays the window out, so the drop point hits the drop area.
+        Dispatcher.UIThread.RunJobs();
+
+        var point = new Point(window.Bounds.Width / 2, window.Bounds.Height / 2);
+        window.DragDrop(point, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        window.DragDrop(point, RawDragEventType.Drop, data, DragDropEffects.Copy);
+        await Until(() => !vm.IsScanning && vm.Notice is not null);
+        Assert.Equal(["a.png", "b.webp"], vm.Items.Select(i => i.Name).Order());
+        Assert.Equal("Added 2 photos. Skipped 1 other file.", vm.Notice);
     }
 
     [AvaloniaFact]

@@ -54,4 +54,21 @@ public class StoreTests
 
         Assert.Equal(0, new UsageLimiter().RemainingToday);
     }
+
+    [Fact]
+    public async Task SecondInstanceHandsItsArgumentsToTheFirst()
+    {
+        var appId = "PhotoConverterTest-" + Guid.NewGuid().ToString("N");
+        var photo = TestSetup.Photo(TestSetup.NewFolder(), "a.png");
+        var received = new TaskCompletionSource<string[]>();
+        using var first = new SingleInstance(appId);
+        first.ArgumentsReceived += args => received.TrySetResult(args);
+        first.StartListening();
+
+        using var second = new SingleInstance(appId);
+        Assert.True(first.IsFirst);
+        Assert.False(second.IsFirst);
+        Assert.True(second.SendToFirst([photo, "--to", "png"]));
+        Assert.Equal([photo, "--to", "png"], await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
 }
