@@ -50,6 +50,37 @@ public class AppTests
     }
 
     [AvaloniaFact]
+    public async Task OpenFolderShowsWhereTheLastBatchSaved()
+    {
+        // A file manager that writes down the folder it is asked to show.
+        var bin = NewFolder();
+        var shown = Path.Combine(bin, "shown.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{shown}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var (_, vm) = Open();
+            var second = NewFolder();
+            foreach (var dir in new[] { _dir, second })
+            {
+                await vm.AddPathsAsync([Photo(dir, "a.png")]);
+                await vm.ConvertCommand.ExecuteAsync(null);
+                await Until(() => vm.Items.All(i => i.IsDone));
+            }
+
+            vm.OpenOutputCommand.Execute(null);
+            await Until(() => File.Exists(shown) && File.ReadAllText(shown).EndsWith('\n'));
+            Assert.Equal(second, File.ReadAllText(shown).Trim());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task CommandLinePhotosAreListedAndConvertedToTheGivenFormat()
     {
         var (_, vm) = Open();

@@ -699,6 +699,8 @@ public partial class MainViewModel : ObservableObject
         IsConverting = true;
         IsFinished = false;
         Notice = null;
+        // Open folder shows this batch's output, not an earlier batch's.
+        _lastOutputFile = null;
         ProgressPercent = 0;
         EtaText = "";
         foreach (var item in batch)
@@ -768,7 +770,7 @@ public partial class MainViewModel : ObservableObject
                     item.OutputPath = r.OutputPath;
                     item.OutputBytes = r.OutputBytes;
                     item.State = ItemState.Done;
-                    // Keeps the first successful output; OpenOutput reveals its folder.
+                    // Keeps the batch's first successful output; OpenOutput reveals its folder.
                     _lastOutputFile ??= r.OutputPath;
                     if (r.ThumbnailPng is not null)
                     {
