@@ -1,10 +1,8 @@
-using System;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using PhotoConverter.App.ViewModels;
 using PhotoConverter.App.Views;
-using PhotoConverter.App.Services;
 using PhotoConverter.Core;
 
 namespace PhotoConverter.App;

@@ -7,14 +7,14 @@ public interface ILicenseService
     bool PurchaseInApp { get; }
     string PriceText { get; }
     event EventHandler? Changed;
-    System.Threading.Tasks.Task InitializeAsync();
+    Task InitializeAsync();
     /// <summary>
     /// Windows travel as raw native handles (nint), so this interface needs no reference to a UI
     /// framework.
     /// </summary>
-    System.Threading.Tasks.Task<LicenseActionResult> BuyAsync(nint windowHandle);
-    System.Threading.Tasks.Task<LicenseActionResult> ActivateKeyAsync(string key);
-    System.Threading.Tasks.Task<LicenseActionResult> RestoreAsync();
+    Task<LicenseActionResult> BuyAsync(nint windowHandle);
+    Task<LicenseActionResult> ActivateKeyAsync(string key);
+    Task<LicenseActionResult> RestoreAsync();
     bool CanRequestReview { get; }
-    System.Threading.Tasks.Task RequestReviewAsync(nint windowHandle);
+    Task RequestReviewAsync(nint windowHandle);
 }

@@ -1,8 +1,4 @@
-using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Security.Cryptography;
-using System.IO.Pipes;
 
 namespace PhotoConverter.Core;
 

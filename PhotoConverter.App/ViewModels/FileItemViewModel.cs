@@ -53,7 +53,7 @@ public partial class FileItemViewModel : ObservableObject
 
     /// <summary>Maps the folder caption for display, e.g. the user profile to
     /// "~". Unset does nothing.</summary>
-    public static System.Func<string, string> FolderDisplay { get; set; } = s => s;
+    public static Func<string, string> FolderDisplay { get; set; } = s => s;
 
     public FileItemViewModel(string path, long size)
     {

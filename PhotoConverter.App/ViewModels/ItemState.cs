@@ -1,10 +1,3 @@
-using Avalonia;
-using Avalonia.Media;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using PhotoConverter.App.Services;
-using Avalonia.Threading;
-
 namespace PhotoConverter.App.ViewModels;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using PhotoConverter.App.Services;
 using PhotoConverter.App.ViewModels;
@@ -17,10 +16,10 @@ public partial class MainWindow : Window, IViewServices
     {
         InitializeComponent();
 
-        AddHandler(DragDrop.DragEnterEvent, OnDragEnter, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
-        AddHandler(DragDrop.DragOverEvent, OnDragOver, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
-        AddHandler(DragDrop.DragLeaveEvent, OnDragLeave, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
-        AddHandler(DragDrop.DropEvent, OnDrop, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DragEnterEvent, OnDragEnter, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DragOverEvent, OnDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DragLeaveEvent, OnDragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
     }
 
     private MainViewModel? Vm => DataContext as MainViewModel;
@@ -39,7 +38,7 @@ public partial class MainWindow : Window, IViewServices
         {
             // The delay caps the wait at five seconds, so the window still closes if stopping
             // hangs.
-            await System.Threading.Tasks.Task.WhenAny(vm.StopAsync(), System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5)));
+            await Task.WhenAny(vm.StopAsync(), Task.Delay(TimeSpan.FromSeconds(5)));
         }
         catch { /* closing regardless */ }
         Close();
@@ -129,7 +128,7 @@ public partial class MainWindow : Window, IViewServices
         }
     }
 
-    public async System.Threading.Tasks.Task<IReadOnlyList<string>> PickFilesAsync()
+    public async Task<IReadOnlyList<string>> PickFilesAsync()
     {
         var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -147,7 +146,7 @@ public partial class MainWindow : Window, IViewServices
         return picked.Select(f => f.TryGetLocalPath()).Where(p => !string.IsNullOrEmpty(p)).Cast<string>().ToList();
     }
 
-    public async System.Threading.Tasks.Task<string?> PickFolderAsync(string title)
+    public async Task<string?> PickFolderAsync(string title)
     {
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
