@@ -1,8 +1,4 @@
 using ImageMagick;
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading;
 
 namespace PhotoConverter.Core;
 
@@ -46,7 +42,7 @@ public sealed partial class PhotoConverterEngine
         string? temp = null;
         // Set just before encoding. From then on, Explain words errors as save failures rather
         // than read failures.
-        bool reading = false;
+        bool saving = false;
         try
         {
             ct.ThrowIfCancellationRequested();
@@ -166,7 +162,7 @@ public sealed partial class PhotoConverterEngine
             if (image.Depth > 8) image.Depth = 8;     // 16-bit sources would otherwise produce larger files
 
             ct.ThrowIfCancellationRequested();
-            reading = true;
+            saving = true;
             // The whole encode happens in memory, so a failed encode never leaves a file behind.
             // Its length becomes OutputBytes.
             var bytes = image.ToByteArray();
@@ -199,7 +195,7 @@ public sealed partial class PhotoConverterEngine
                                           ThumbnailPng = thumb };
         }
         catch (OperationCanceledException) { return new ConversionResult { InputPath = inputPath, Status = ConversionStatus.Cancelled, InputBytes = inputBytes }; }
-        catch (Exception ex) { return Fail(inputPath, Explain(ex, saving: reading), ex.Message, inputBytes); }
+        catch (Exception ex) { return Fail(inputPath, Explain(ex, saving), ex.Message, inputBytes); }
         finally
         {
             // Removes a temp file left behind by a failed write, a failed move or a cancellation
@@ -228,17 +224,16 @@ public sealed partial class PhotoConverterEngine
     public static byte[] MakeThumbnail(MagickImage image)
     {
         // This is not a copy: the caller's image is resized and cropped in place.
-        var t = image;
         // FillArea covers the whole square, so a 4000×3000 image becomes 128×96 before the crop to
         // 96×96.
-        t.Thumbnail(new MagickGeometry(ThumbnailSize, ThumbnailSize) { FillArea = true });
-        t.Crop(new MagickGeometry(ThumbnailSize, ThumbnailSize), Gravity.Center);
+        image.Thumbnail(new MagickGeometry(ThumbnailSize, ThumbnailSize) { FillArea = true });
+        image.Crop(new MagickGeometry(ThumbnailSize, ThumbnailSize), Gravity.Center);
         // Clears the page offset the crop leaves behind, so the PNG carries no canvas offset.
-        t.ResetPage();
-        if (t.HasAlpha) { t.BackgroundColor = MagickColors.White; t.Alpha(AlphaAction.Remove); }
-        t.Strip();
-        t.Format = MagickFormat.Png;
-        return t.ToByteArray();
+        image.ResetPage();
+        if (image.HasAlpha) { image.BackgroundColor = MagickColors.White; image.Alpha(AlphaAction.Remove); }
+        image.Strip();
+        image.Format = MagickFormat.Png;
+        return image.ToByteArray();
     }
 
     /// <summary>True for any sRGB profile, judged by its description.</summary>

@@ -47,10 +47,10 @@ public sealed class SingleInstance : IDisposable
     /// <summary>One instance per signed-in user, so work never crosses an account boundary.</summary>
     public static string BuildName(string appId)
     {
-        var sid = Environment.UserDomainName + @"\" + Environment.UserName;
+        var account = Environment.UserDomainName + @"\" + Environment.UserName;
         // Upper-casing makes the name independent of account-name casing. Six hash bytes give
         // twelve hex characters, e.g. "appid-1a2b3c4d5e6f".
-        var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(sid.ToUpperInvariant()))[..6]);
+        var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(account.ToUpperInvariant()))[..6]);
         return $"{appId}-{hash.ToLowerInvariant()}";
     }
 

@@ -17,8 +17,7 @@ public static class SupportedFormats
         var ext = Path.GetExtension(path).TrimStart('.').ToUpperInvariant();
         // "photo.jpeg" gives "JPG" and "a.webp" gives "WEBP". A path without an extension gives
         // "".
-        var name = ext switch { "JPEG" or "JFIF" => "JPG", "TIFF" => "TIF", "HEIF" or "HIF" => "HEIC", var e => e.Length > 4 ? e[..4] : e };
-        return name;
+        return ext switch { "JPEG" or "JFIF" => "JPG", "TIFF" => "TIF", "HEIF" or "HIF" => "HEIC", var e => e.Length > 4 ? e[..4] : e };
     }
     /// <summary>
     /// GetExtension keeps the leading dot, which matches the set entries. Case is ignored.
