@@ -89,7 +89,7 @@ public partial class MainViewModel : ObservableObject
 
     // Settings (Options panel)
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ConvertButtonText))] private int _formatIndex;
-    [ObservableProperty] private int _qualityIndex = 1;
+    [ObservableProperty] private int _qualityIndex = (int)QualityPreset.High;
     [ObservableProperty] private int _sizeIndex;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCustomFolder))] private int _saveIndex;
     [ObservableProperty] private int _conflictIndex;
@@ -191,8 +191,7 @@ public partial class MainViewModel : ObservableObject
     };
 
     /// <summary>
-    /// Order must match OutputFormat (0 JPG, 1 PNG, 2 WebP), FormatName and the "--to" switch in
-    /// HandleArguments.
+    /// Order must match OutputFormat (0 JPG, 1 PNG, 2 WebP).
     /// </summary>
     public static IReadOnlyList<string> FormatChoices { get; } = new[]
     {
@@ -225,7 +224,7 @@ public partial class MainViewModel : ObservableObject
         ? "Convert"
         : "Convert " + Format.Photos(PendingCount) + " to " + FormatName;
 
-    private string FormatName => FormatIndex switch { 1 => "PNG", 2 => "WebP", _ => "JPG" };
+    private string FormatName => FormatIndex switch { (int)OutputFormat.Png => "PNG", (int)OutputFormat.WebP => "WebP", _ => "JPG" };
 
     public bool IsFree => !IsPro;
     public bool PurchaseInApp => _license.PurchaseInApp;
@@ -249,7 +248,7 @@ public partial class MainViewModel : ObservableObject
         // A saved "chosen folder" with no folder falls back to index 0, next to the originals.
         // This keeps launch from opening a picker.
         SaveIndex = o.SaveLocation == SaveLocation.ChosenFolder && string.IsNullOrEmpty(o.CustomFolder)
-            ? 0
+            ? (int)SaveLocation.NextToOriginals
             : (int)o.SaveLocation;
         ConflictIndex = (int)o.Conflict;
         KeepPhotoInfo = o.KeepPhotoInfo;
@@ -323,7 +322,7 @@ public partial class MainViewModel : ObservableObject
         int left = _limiter.RemainingToday;
         FreeLeftText = left == 0
             ? "No free photos left today"
-            : $"{left} of 10 free photos left today";
+            : $"{left} of {UsageLimiter.DailyFreeLimit} free photos left today";
     }
 
     private void RefreshCounts()
@@ -534,7 +533,7 @@ public partial class MainViewModel : ObservableObject
                 // OnFormatIndexChanged, so the command-line format is saved as the setting.
                 FormatIndex = args[++i].ToLowerInvariant() switch
                 {
-                    "png" => 1, "webp" => 2, _ => 0,
+                    "png" => (int)OutputFormat.Png, "webp" => (int)OutputFormat.WebP, _ => (int)OutputFormat.Jpg,
                 };
                 autoStart = true;
             }
